@@ -12,7 +12,7 @@ using Quavimex.Client.Tunnel;
 /// control server.
 /// </summary>
 [SupportedOSPlatform("windows")]
-public sealed class TailscaleTunnel : ITunnel
+public sealed class TailscaleTunnel : ITunnel, IDisposable
 {
     public string Name => "tailscale";
     public bool Available => _engine.Available;
