@@ -3,7 +3,8 @@ namespace Quavimex.Client;
 public static class Log
 {
     public static readonly string Dir = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        // Create: off Windows a missing data folder would otherwise give "" and a relative path.
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
         "Quavimex");
 
     private static readonly string File_ = Path.Combine(Dir, "launcher.log");
