@@ -43,6 +43,9 @@ public partial class MainWindow : Window
             // thread instead of run in place.
             _view.MenuToggleRequested += () => Dispatcher.UIThread.Post(ToggleHud);
             Content = _view;
+            // The menu is a window of its own and would keep the process alive; it closes after
+            // NativeControlHost's deferred (Background) teardown of the stream has run.
+            Closed += (_, _) => Dispatcher.UIThread.Post(() => _hud?.Close(), DispatcherPriority.ContextIdle);
             return;
         }
 
@@ -143,8 +146,8 @@ public partial class MainWindow : Window
             {
                 // The first monitor whose bounds hold the window's top-left corner wins; after
                 // that come the monitor under the window, the primary, and finally the window's
-                // own rectangle.
-                if (m.Bounds.Contains(Position))
+                // own rectangle. Exclusive: Contains also holds the right edge, i.e. the next monitor's left one.
+                if (m.Bounds.ContainsExclusive(Position))
                 {
                     return m.Bounds;
                 }

@@ -122,8 +122,8 @@ public sealed class EmbeddedStreamHost : IStreamHost
             bitrateKbps = s.BitrateKbps,
             supportedVideoFormats = options.SupportedVideoFormats,
             audioConfiguration = options.AudioConfiguration,
-            gcmAesKeyHex = Convert.ToHexString(session.AesKey),
-            gcmAesIvHex = Convert.ToHexString(session.AesIv),
+            aesKeyHex = Convert.ToHexString(session.AesKey),
+            aesIvHex = Convert.ToHexString(session.AesIv),
         };
 
         // O helper lê a configuração de um arquivo (argv[1]), não do stdin — um temp minúsculo é mais
