@@ -290,7 +290,7 @@ public partial class MainWindow : Window
             var ponto = new Avalonia.PixelPoint(atual.X, atual.Y);
             var i = 0;
             for (var j = 0; j < telas.Count; j++)
-                if (telas[j].Bounds.Contains(ponto)) { i = j; break; } // posição fora de qualquer tela cai no 0
+                if (telas[j].Bounds.ContainsExclusive(ponto)) { i = j; break; } // posição fora de qualquer tela cai no 0; a borda direita já é da próxima
             var seguinte = telas[(i + 1) % telas.Count].Bounds;
             return ((int, int, int, int)?)(seguinte.X, seguinte.Y, seguinte.Width, seguinte.Height);
         });
