@@ -11,7 +11,7 @@ data=${XDG_DATA_HOME:-$HOME/.local/share}/Quavimex
 mkdir -p "$data"
 [ -f "$data/panel.json" ] || printf '{\n  "BrokerUrl": "http://127.0.0.1:5180"\n}\n' > "$data/panel.json"
 
-"$root/stubs/Broker/$bin/quavimex-broker" --data "$root/stubs/Broker/broker.json" --port 5180 &
+"$root/stubs/Broker/$bin/quavimex-broker" --data "$root/stubs/Broker/broker.json" --port 5180 --tokens "$data/broker-tokens.json" &
 broker=$!
 "$root/stubs/GameStreamHost/$bin/GameStreamHost" --pin 1234 --apps "hollow-knight,celeste,stardew,dead-cells" \
     --state "$data/gamestream-host" &

@@ -252,8 +252,10 @@ public partial class MainWindow : Window
             if (!_settings.Fullscreen) WindowState = estadoAnterior;
             Activate();
             // Reloads after the session so availability reflects the machine that was just
-            // released.
+            // released. The session's own status line is put back over the catalog's count.
+            var (final, cor) = (StatusText.Text, StatusText.Foreground);
             await CarregarAsync();
+            (StatusText.Text, StatusText.Foreground) = (final, cor);
         }
     }
 

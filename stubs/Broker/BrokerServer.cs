@@ -16,6 +16,7 @@ public sealed class BrokerServer
 
     private readonly string _dataPath;
     private readonly TimeSpan _tokenLife, _keepaliveTimeout;
+    private readonly string? _tokensPath;
     private readonly Lock _gate = new();
     private readonly List<User> _users;
     private readonly Dictionary<string, (string Email, DateTime Expires)> _access = new();
@@ -23,8 +24,11 @@ public sealed class BrokerServer
     private readonly Dictionary<string, Session> _sessions = new();
     private readonly Dictionary<string, StreamPreferences> _prefs = new(StringComparer.OrdinalIgnoreCase);
 
-    private BrokerServer(string dataPath, TimeSpan tokenLife, TimeSpan keepaliveTimeout)
+    private BrokerServer(string dataPath, TimeSpan tokenLife, TimeSpan keepaliveTimeout, string? tokensPath)
     {
+        // Refresh tokens kept in a file outlive a restart, so a saved session can still be restored.
+        _tokensPath = tokensPath;
+        if (File.Exists(tokensPath)) _refresh = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(tokensPath)) ?? [];
         _dataPath = dataPath;
         _tokenLife = tokenLife;
         _keepaliveTimeout = keepaliveTimeout;
@@ -32,7 +36,7 @@ public sealed class BrokerServer
         _users = JsonNode.Parse(File.ReadAllText(dataPath))?["users"].Deserialize<List<User>>(Json) ?? [];
     }
 
-    /// <summary>Starts listening (args: --data, --port, --token-seconds, --keepalive-seconds);
+    /// <summary>Starts listening (args: --data, --port, --token-seconds, --keepalive-seconds, --tokens);
     /// disposing the returned app stops it.</summary>
     public static async Task<WebApplication> StartAsync(string[] args)
     {
@@ -43,7 +47,7 @@ public sealed class BrokerServer
         var port = cfg.GetValue("port", 5180);
         builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port));
         var broker = new BrokerServer(data, TimeSpan.FromSeconds(cfg.GetValue("token-seconds", 300.0)),
-            TimeSpan.FromSeconds(cfg.GetValue("keepalive-seconds", 90.0)));
+            TimeSpan.FromSeconds(cfg.GetValue("keepalive-seconds", 90.0)), cfg["tokens"]);
         var app = builder.Build();
         broker.Map(app.MapGroup("/api/v1"));
         await app.StartAsync();
@@ -157,6 +161,7 @@ public sealed class BrokerServer
         string access = NewToken(24), refresh = NewToken(24);
         _access[access] = (user.Email, DateTime.UtcNow + _tokenLife);
         _refresh[refresh] = user.Email;
+        if (_tokensPath is not null) File.WriteAllText(_tokensPath, JsonSerializer.Serialize(_refresh));
         return Results.Ok(new { accessToken = access, refreshToken = refresh, name = user.Name ?? user.Email, role = "member" });
     }
 
