@@ -8,6 +8,8 @@ namespace Quavimex.Tests;
 // The panel's non-UI modes, run as a member runs them: the panel executable with its own HOME,
 // Moonlight's stand-in on PATH, Tailscale's stand-ins beside the executable. One class, so the
 // Tailscale runs (one daemon, one state) never overlap.
+// Shares the Tailscale stand-in (its state beside the tests) with JogarTests, so never alongside it.
+[Collection("GameStreamPorts")]
 public class ModesTests : IDisposable
 {
     private static readonly string Moonlight = MoonlightDir();
