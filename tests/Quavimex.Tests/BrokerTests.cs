@@ -69,4 +69,17 @@ public sealed class BrokerTests : IAsyncLifetime
         await broker.ReleaseSessionAsync(sessao.SessionId, "fim do teste");
         Assert.NotEqual(sessao.SessionId, (await broker.RequestSessionAsync("pc-1", "celeste")).SessionId);
     }
+
+    [Fact]
+    public async Task Preferencias_de_stream_salvas_voltam_e_valem_na_proxima_sessao()
+    {
+        using var broker = await HttpBroker.LoginAsync(Url, Email, Senha);
+        await broker.SaveStreamPreferencesAsync(new StreamPreferences { Fps = 30, Codec = "hevc" });
+
+        using var outra = await HttpBroker.LoginAsync(Url, Email, Senha);
+        Assert.Equal(30, (await outra.GetStreamPreferencesAsync()).Fps);
+        var sessao = await outra.RequestSessionAsync("pc-1", "celeste");
+        Assert.Equal(30, sessao.Stream.Fps);
+        await outra.ReleaseSessionAsync(sessao.SessionId, "fim do teste");
+    }
 }
