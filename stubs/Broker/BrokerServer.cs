@@ -95,7 +95,11 @@ public sealed class BrokerServer
             if (Member(ctx) is null) return Unauthorized();
             var hosts = LoadHosts();
             // A host in a session is not on offer until it is free again.
-            lock (_gate) return Results.Ok(hosts.Where(h => !Busy(h.Offer.HostId)).Select(h => h.Offer).ToList());
+            lock (_gate)
+            {
+                Prune();
+                return Results.Ok(hosts.Where(h => !Busy(h.Offer.HostId)).Select(h => h.Offer).ToList());
+            }
         });
         api.MapPost("rental/session", (HttpContext ctx, SessionBody b) =>
         {
@@ -108,6 +112,7 @@ public sealed class BrokerServer
             StreamPreferences prefs;
             lock (_gate)
             {
+                Prune();
                 if (Busy(host.Offer.HostId)) return Results.Text($"{host.Offer.DisplayName} já está em uso.", statusCode: 409);
                 id = NewToken(9);
                 _sessions[id] = new Session(host.Offer.HostId, email) { LastSeen = DateTime.UtcNow };
@@ -176,11 +181,7 @@ public sealed class BrokerServer
 
     private User? Find(string? email) => _users.FirstOrDefault(u => Same(u.Email, email?.Trim()));
 
-    private bool Busy(string hostId)
-    {
-        Prune();
-        return _sessions.Values.Any(s => Same(s.HostId, hostId));
-    }
+    private bool Busy(string hostId) => _sessions.Values.Any(s => Same(s.HostId, hostId));
 
     /// <summary>Sessions whose keepalives stopped free their host.</summary>
     private void Prune()
