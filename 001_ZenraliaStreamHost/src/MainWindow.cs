@@ -69,9 +69,10 @@ public partial class MainWindow : Window
         {
             if (_hud is null)
             {
-                // The HUD is created once, on first open; after that it is only hidden and shown
-                // again.
+                // The HUD is created on first open; after that it is only hidden and shown again,
+                // until something closes it (Alt+F4): a closed window can't be shown again.
                 _hud = new HudWindow(TrocarMonitor, () => Close(), CloseHud);
+                _hud.Closed += (_, _) => { _hud = null; CloseHud(); };
             }
 
             _hud.MostrarSobre(MonitorAtual());

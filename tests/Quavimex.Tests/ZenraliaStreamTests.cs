@@ -4,6 +4,9 @@ namespace Quavimex.Tests;
 
 // zenralia-stream run as the panel runs it: the helper with a config file, its events on stdout.
 // The runs with a window need an X display (xvfb-run in CI); the engine is the C stand-in beside it.
+// Never alongside JogarTests: it kills every zenralia-stream, and the menu tests press keys on the
+// display that its helper's engine would see too.
+[Collection("GameStreamPorts")]
 public class ZenraliaStreamTests
 {
     private static Process Helper(string json, int stubSeconds = 0)
@@ -17,6 +20,88 @@ public class ZenraliaStreamTests
         };
         if (stubSeconds > 0) psi.Environment["ZENRALIA_STUB_SECONDS"] = stubSeconds.ToString();
         return Process.Start(psi)!;
+    }
+
+    private static string Config(string rtsp, int fps)
+    {
+        Assert.False(string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")), "precisa de um display X (xvfb-run)");
+        return $$"""
+            {"address":"127.0.0.1","appVersion":"7.1.431.-1","gfeVersion":"3.23.0.74","rtspSessionUrl":"{{rtsp}}",
+             "serverCodecModeSupport":1,"width":640,"height":360,"screenX":0,"screenY":0,"fps":{{fps}},
+             "bitrateKbps":10000,"supportedVideoFormats":1,"audioConfiguration":0,
+             "aesKeyHex":"00112233445566778899AABBCCDDEEFF","aesIvHex":"0102030405060708090A0B0C0D0E0F10"}
+            """;
+    }
+
+    private static string Xdotool(params string[] args)
+    {
+        using var x = Process.Start(new ProcessStartInfo("xdotool", args) { RedirectStandardOutput = true })!;
+        var output = x.StandardOutput.ReadToEnd();
+        x.WaitForExit();
+        return output.Trim();
+    }
+
+    // Ctrl+Alt+Home held as a member holds it; the engine polls the keyboard for it.
+    private static void Menu() => Xdotool("keydown", "ctrl+alt+Home", "sleep", "0.2", "keyup", "ctrl+alt+Home");
+
+    private static string MenuVisivel()
+    {
+        for (var i = 0; i < 40; i++, Thread.Sleep(250))
+        {
+            if (Xdotool("search", "--onlyvisible", "--name", "^zenralia-menu$") is { Length: > 0 } id) return id;
+        }
+        throw new Xunit.Sdk.XunitException("o menu não apareceu");
+    }
+
+    // A helper streaming, its engine connected and its stdout drained, ready for the menu.
+    private static Process Transmitindo()
+    {
+        var p = Helper(Config("rtsp://127.0.0.1:48010", 30), stubSeconds: 120);
+        var conectado = new TaskCompletionSource();
+        p.OutputDataReceived += (_, e) => { if (e.Data?.Contains("CONNECTED") == true) conectado.TrySetResult(); };
+        p.BeginOutputReadLine();
+        Assert.True(conectado.Task.Wait(30_000), "o engine não conectou");
+        return p;
+    }
+
+    // Sair in the open menu ends the helper: the menu, a window of its own, goes with the stream window.
+    [Fact]
+    public void MenuSair_EncerraOHelper()
+    {
+        using var p = Transmitindo();
+        try
+        {
+            Menu();
+            MenuVisivel();
+            Thread.Sleep(500);
+            // Tab three times reaches Sair, the menu's third button.
+            Xdotool("key", "Tab", "Tab", "Tab", "Return");
+            Assert.True(p.WaitForExit(15_000), "o menu manteve o helper aberto");
+        }
+        finally
+        {
+            if (!p.HasExited) p.Kill(true);
+        }
+    }
+
+    // The menu closed from outside (Alt+F4 on Windows) opens again with the next Ctrl+Alt+Home.
+    [Fact]
+    public void MenuFechadoPorFora_AbreDeNovo()
+    {
+        using var p = Transmitindo();
+        try
+        {
+            Menu();
+            Xdotool("windowclose", MenuVisivel());
+            Thread.Sleep(500);
+            Menu();
+            MenuVisivel();
+            Assert.False(p.HasExited);
+        }
+        finally
+        {
+            if (!p.HasExited) p.Kill(true);
+        }
     }
 
     [Fact]
@@ -37,14 +122,7 @@ public class ZenraliaStreamTests
     [InlineData("rtsp://127.0.0.1:48010", 0, new[] { "ZENRALIA-EVENT STAGEFAILED", "zenralia_stream_start = 22", "ZENRALIA-EVENT TERMINATED 22" })]
     public async Task ConfigDoPainel_ChegaAoEngineEOsEventosSaem(string rtsp, int fps, string[] expected)
     {
-        Assert.False(string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")), "precisa de um display X (xvfb-run)");
-        var json = $$"""
-            {"address":"127.0.0.1","appVersion":"7.1.431.-1","gfeVersion":"3.23.0.74","rtspSessionUrl":"{{rtsp}}",
-             "serverCodecModeSupport":1,"width":640,"height":360,"screenX":0,"screenY":0,"fps":{{fps}},
-             "bitrateKbps":10000,"supportedVideoFormats":1,"audioConfiguration":0,
-             "aesKeyHex":"00112233445566778899AABBCCDDEEFF","aesIvHex":"0102030405060708090A0B0C0D0E0F10"}
-            """;
-        using var p = Helper(json, stubSeconds: 1);
+        using var p = Helper(Config(rtsp, fps), stubSeconds: 1);
         var lines = new List<string>();
         try
         {
