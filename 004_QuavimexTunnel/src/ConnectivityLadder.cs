@@ -115,18 +115,29 @@ public sealed class ConnectivityLadder
         // Up first takes down any earlier tunnel, so each endpoint attempt starts from a freshly
         // written config.
         _tunnel.Up(config);
-        var ok = await _tunnel.WaitForHandshakeAsync(HandshakeTimeout, ct) is not null;
-        if (!ok)
+        try
         {
-            Log.Warn($"{rotulo}: sem handshake em {HandshakeTimeout.TotalSeconds}s");
-            _tunnel.Down(); // desce pro próximo tentar um endpoint limpo
-            return null;
+            var ok = await _tunnel.WaitForHandshakeAsync(HandshakeTimeout, ct) is not null;
+            if (!ok)
+            {
+                // A cancelled wait also ends in null: the ladder stops here instead of trying the next.
+                ct.ThrowIfCancellationRequested();
+                Log.Warn($"{rotulo}: sem handshake em {HandshakeTimeout.TotalSeconds}s");
+                _tunnel.Down(); // desce pro próximo tentar um endpoint limpo
+                return null;
+            }
+            // The probe latency may be null; the tunnel still counts as closed because the handshake
+            // already succeeded.
+            var ms = await ProbeAsync(hostInterno, ct);
+            Log.Info($"{rotulo} fechou; host {hostInterno} a {ms?.ToString() ?? "?"} ms");
+            return new ConnectivityResult(PathKind.P2P, hostInterno, ms);
         }
-        // The probe latency may be null; the tunnel still counts as closed because the handshake
-        // already succeeded.
-        var ms = await ProbeAsync(hostInterno, ct);
-        Log.Info($"{rotulo} fechou; host {hostInterno} a {ms?.ToString() ?? "?"} ms");
-        return new ConnectivityResult(PathKind.P2P, hostInterno, ms);
+        catch
+        {
+            // Cancelled or failed with the tunnel up: nothing resolved, so nothing stays up.
+            _tunnel.Down();
+            throw;
+        }
     }
 
     private static async Task<int?> ProbeAsync(string address, CancellationToken ct)
@@ -142,7 +153,8 @@ public sealed class ConnectivityLadder
             await client.ConnectAsync(address, SunshinePort, timeout.Token);
             return (int)(Environment.TickCount64 - sw);
         }
-        catch
+        // A failed or timed-out probe is null; the caller's cancellation goes up.
+        catch when (!ct.IsCancellationRequested)
         {
             return null;
         }

@@ -107,9 +107,9 @@ public sealed class TailscaleEngine
         {
             var hostsFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "drivers", "etc", "hosts");
             var existentes = File.Exists(hostsFile) ? File.ReadAllLines(hostsFile) : [];
-            // This check is idempotent but loose: any line that is not a comment and contains the
-            // host name, even with a different IP, skips the append.
-            if (existentes.Any(l => !l.TrimStart().StartsWith('#') && l.Contains(host, StringComparison.OrdinalIgnoreCase))) return;
+            // Only a line that already maps this IP to this very name skips the append.
+            if (existentes.Any(l => l.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries) is [var a, .. var nomes]
+                && a == ip && nomes.Contains(host, StringComparer.OrdinalIgnoreCase))) return;
             File.AppendAllText(hostsFile, Environment.NewLine + ip + " " + host + Environment.NewLine);
             Log.Info("tailscale: hosts += " + ip + " " + host);
         }
@@ -200,7 +200,8 @@ public sealed class TailscaleEngine
         // could otherwise block the child process and the wait would never finish.
         var outTask = p.StandardOutput.ReadToEndAsync(ct);
         var errTask = p.StandardError.ReadToEndAsync(ct);
-        await p.WaitForExitAsync(ct);
+        try { await p.WaitForExitAsync(ct); }
+        catch (OperationCanceledException) { p.Kill(true); throw; }
         var output = await outTask;
         var err = await errTask;
         // stdout and stderr are joined, so callers look for error phrases in one string whichever
