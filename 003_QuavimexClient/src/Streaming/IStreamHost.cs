@@ -1,34 +1,43 @@
+using Quavimex.Client.Broker;
+
 namespace Quavimex.Client.Streaming;
 
-/// <summary>Resultado do pareamento com o host: <c>Ok</c> e mensagem de erro quando falhou.</summary>
-public sealed record StreamPairResult(bool Ok, string? Error);
-
-/// <summary>Resultado de encerrar a sessão de stream (moonlight-qt).
-/// <c>Ok</c> é exit=0; qualquer outro código cai em <c>Ok=false</c>.
+/// <summary>
+/// Stream-engine side of the lifecycle. One implementation per upstream engine.
+///
+/// Contract for implementors:
+///   - StreamAsync blocks until the session ends (user quit or connection failure) or 'ct' is cancelled.
+///   - On cancellation, tear the stream down cleanly; the caller owns session release.
 /// </summary>
-/// <param name="Ok">true se exit code = 0.</param>
-/// <param name="Code">Exit code literal do processo.</param>
-/// <param name="Reason">
-/// Descrição legível do resultado ("encerrado normalmente", "moonlight saiu com X").
-/// </param>
-public sealed record StreamSessionResult(bool Ok, int Code, string Reason)
+public interface IStreamHost
 {
-    /// <summary>Saída crua do moonlight (stderr+stdout trimados); <c>null</c> quando vazia.</summary>
-    public string? Detail { get; init; }
     /// <summary>
-    /// Nothing in StreamAsync sets this flag, so results produced there always report false.
+    /// Raised once the stream is up.
     /// </summary>
-    public bool Reconnect { get; init; }
+    event EventHandler<StreamConnectedEventArgs>? Connected;
+    event EventHandler<StreamTerminatedEventArgs>? Terminated;
+    event EventHandler<StreamStatusEventArgs>? Status;
+
+    /// <summary>
+    /// First half of choosing a session: check whether this engine already holds a valid
+    /// pairing with the host, WITHOUT starting a stream. True means a stream can begin
+    /// immediately; false means the client needs a PIN first and will call PairAsync.
+    /// </summary>
+    Task<bool> IsPairedAsync(string address, CancellationToken ct = default);
+
+    /// <summary>
+    /// Pairs with the host at the given address using the supplied PIN.
+    /// </summary>
+    Task<StreamPairResult> PairAsync(string address, string pin, CancellationToken ct = default);
+
+    /// <summary>
+    /// Blocks until the session ends or ct is cancelled; on cancellation tear down the stream but
+    /// do not release the session.
+    /// </summary>
+    Task<StreamSessionResult> StreamAsync(SessionGrant grant, CancellationToken ct = default);
+
+    /// <summary>
+    /// Returns a human-readable summary of the grant without starting a stream.
+    /// </summary>
+    string DescribeStream(SessionGrant grant);
 }
-
-/// <summary>
-/// Payload do evento <c>EventHandler&lt;StreamTerminatedEventArgs&gt;</c>,
-/// disparado ao final da sessão de stream.
-/// </summary>
-public sealed record StreamTerminatedEventArgs(string Reason, int Code);
-
-/// <summary>
-/// Telemetria de desempenho da sessão de stream (payload de <c>IStreamHost.Status</c>):
-/// estágio atual, latência em ms, fps e taxa de bits em kbps.
-/// </summary>
-public sealed record StreamStatusEventArgs(string? Stage, int LatencyMs, int Fps, int BitrateKbps);
