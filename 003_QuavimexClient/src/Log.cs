@@ -7,7 +7,7 @@ public static class Log
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
         "Quavimex");
 
-    private static readonly string File_ = Path.Combine(Dir, "launcher.log");
+    private static readonly string LogFile = Path.Combine(Dir, "launcher.log");
     private static readonly Lock Gate = new();
 
     public static void Info(string msg) => Write("INFO ", msg);
@@ -25,7 +25,7 @@ public static class Log
             lock (Gate)
             {
                 Directory.CreateDirectory(Dir);
-                File.AppendAllText(File_, line + Environment.NewLine);
+                File.AppendAllText(LogFile, line + Environment.NewLine);
             }
         }
         catch

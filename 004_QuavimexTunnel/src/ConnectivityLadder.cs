@@ -35,8 +35,8 @@ public sealed class ConnectivityLadder
         var best = await MelhorDiretoAsync(paths, ct);
         if (best is not null)
         {
-            Log.Info($"caminho: direto {best.Value.Item1} ({best.Value.Item2} ms)");
-            return new ConnectivityResult(PathKind.Direct, best.Value.Item1, best.Value.Item2);
+            Log.Info($"caminho: direto {best.Value.Address} ({best.Value.Ms} ms)");
+            return new ConnectivityResult(PathKind.Direct, best.Value.Address, best.Value.Ms);
         }
 
         // 2. Túnel negociado — P2P direto primeiro (sem latência de relay), o relay

@@ -174,8 +174,8 @@ public sealed class EmbeddedStreamHost : IStreamHost
                     break;
                 case "TERMINATED":
                     // A missing or non-numeric code leaves code at 0.
-                    var ok = int.TryParse(parts.ElementAtOrDefault(2), out var code) ? code : 0;
-                    Terminated?.Invoke(this, new StreamTerminatedEventArgs($"helper reportou fim ({code})", ok));
+                    int.TryParse(parts.ElementAtOrDefault(2), out var code);
+                    Terminated?.Invoke(this, new StreamTerminatedEventArgs($"helper reportou fim ({code})", code));
                     break;
                 case "RECONNECT":
                     // This only records the request. The helper still has to exit, and SessionFlow
@@ -205,12 +205,12 @@ public sealed class EmbeddedStreamHost : IStreamHost
         var exit = p.ExitCode;
         // Only exit code 0 counts as success. Detail carries the trimmed stderr, or null when it
         // is empty.
-        var ok2 = exit == 0;
-        var reason = ok2 ? "encerrado normalmente" : $"helper saiu com {exit}";
+        var ok = exit == 0;
+        var reason = ok ? "encerrado normalmente" : $"helper saiu com {exit}";
         Terminated?.Invoke(this, new StreamTerminatedEventArgs(reason, exit));
 
         var err = (await stderr).Trim();
-        return new StreamSessionResult(ok2, exit, reason)
+        return new StreamSessionResult(ok, exit, reason)
         {
             Detail = err.Length > 0 ? err : null,
             Reconnect = reconnect,
