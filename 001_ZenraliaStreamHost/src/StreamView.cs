@@ -139,10 +139,7 @@ public class StreamView : NativeControlHost
                 break;
 
             case 8:
-                // The local copy keeps an unsubscribe on another thread from clearing the handler
-                // between the null check and the call.
-                var toggle = MenuToggleRequested;
-                toggle?.Invoke();
+                MenuToggleRequested?.Invoke();
                 break;
 
             case 6:

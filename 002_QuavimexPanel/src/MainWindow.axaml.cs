@@ -234,9 +234,8 @@ public partial class MainWindow : Window
                 Avalonia.Threading.Dispatcher.UIThread.Post(() => OverlayText.Text = msg));
             var tela = TelaDoCliente();
             var codigo = await flow.PlayAsync(melhor.HostId, jogo.App, false, null, progresso, tela, ProximoMonitor);
-            var avisoCursor = "";
-            if (codigo == 0) Status($"{jogo.Title} — sessão encerrada{avisoCursor}");
-            else Status($"{jogo.Title} — o stream terminou com código {codigo}{avisoCursor}", erro: true);
+            if (codigo == 0) Status($"{jogo.Title} — sessão encerrada");
+            else Status($"{jogo.Title} — o stream terminou com código {codigo}", erro: true);
         }
         catch (Exception ex)
         {
@@ -294,7 +293,7 @@ public partial class MainWindow : Window
             for (var j = 0; j < telas.Count; j++)
                 if (telas[j].Bounds.ContainsExclusive(ponto)) { i = j; break; } // posição fora de qualquer tela cai no 0; a borda direita já é da próxima
             var seguinte = telas[(i + 1) % telas.Count].Bounds;
-            return ((int, int, int, int)?)(seguinte.X, seguinte.Y, seguinte.Width, seguinte.Height);
+            return (seguinte.X, seguinte.Y, seguinte.Width, seguinte.Height);
         });
 
     private void MostrarOverlay(string titulo, string texto)

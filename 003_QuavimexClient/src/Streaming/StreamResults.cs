@@ -16,7 +16,7 @@ public sealed record StreamSessionResult(bool Ok, int Code, string Reason)
     /// <summary>Saída crua do moonlight (stderr+stdout trimados); <c>null</c> quando vazia.</summary>
     public string? Detail { get; init; }
     /// <summary>
-    /// Nothing in StreamAsync sets this flag, so results produced there always report false.
+    /// Set when the helper asked to reopen the stream on another monitor; SessionFlow then reconnects.
     /// </summary>
     public bool Reconnect { get; init; }
 }
